@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-using SPGMI.Trace;
-
 
 namespace LanbeLio.Excel.Trace
 {

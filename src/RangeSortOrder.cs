@@ -1,9 +1,3 @@
-using SPGMI.ExcelWrappers;
-using SPGMI.OfficeWrappers;
-using SPGMI.Trace;
-using SPGMI.Utilities;
-
-
 namespace LanbeLio.Excel.Trace
 {
     public enum RangeSortOrder

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using FENDALIO.ExcelWrappers;
+using FENDALIO.ExcelWrappers.AddressParser;
 using FENDALIO.Interfaces;
 using FENDALIO.Logging;
 using FENDALIO.Notification.ToastNotification;
@@ -243,7 +244,7 @@ namespace LanbeLio.Excel.Trace
 					if (_range == null)
 					{
 						//Check if the ticker is actually a valid range
-						app.TryParseAsRange(_addr, ref _range);
+						app.TryParseAsRange(_addr, out _range);
 					}
 
 					RangeReference firstRef, secondRef;

@@ -15,7 +15,6 @@ using Microsoft.Practices.Prism.ViewModel;
 using System.IO;
 using System.Collections;
 using System.Windows.Forms;
-using FENDALIO.Formulas.Functions.Mathematical;
 using MITEZA.Automators;
 using FENDALIO.OfficeAutomation;
 
@@ -96,6 +95,17 @@ namespace LanbeLio.Excel.Trace
         {
             _source = source;
             _type = type;
+        }
+
+        /// <summary>
+        /// Activating it for ForegroundExcelComAutomator lets remote references open their
+        /// workbooks.
+        /// </summary>
+        public AutomationContextManager AutomationContextManager { get; } = new AutomationContextManager();
+
+        public void Dispose()
+        {
+            _source.Dispose();
         }
 
         /// <summary>

@@ -141,8 +141,7 @@ using MITEZA.Automators;
         }
 
         /// <summary>
-        /// This assumes the provider is not null, because RunTrace is called on it directly;
-        /// Initialize passes null and would fail here.
+        /// Without a provider, the active cell's TraceDataProvider is used.
         /// </summary>
         public void InitializeWithProvider(ExcelApplication application, TraceType type, ITraceDataProvider provider)
         {
@@ -152,7 +151,7 @@ using MITEZA.Automators;
 
             Cell cell = application.GetActiveCell();
 
-            DataProvider = provider;
+            DataProvider = provider ?? new TraceDataProvider(cell, type);
             TraceType = type;
             TraceTypeDescription = type == TraceType.Precedents
                                        ? "Cell's Precedents:"
