@@ -163,9 +163,9 @@ namespace LanbeLio.Excel.Trace
 				}
 			}
 
-			// Path is restored only when the file is closed and was previously stripped; otherwise
-			// it is stripped now.
-			if (!open && _pathRemoved)
+			// Path is restored whenever the file is closed (a no-op unless it was stripped);
+			// otherwise it is stripped now.
+			if (!open)
 			{
 				Text = _origText;
 				_addr = _origText;

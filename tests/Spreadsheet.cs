@@ -1,10 +1,12 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using FENDALIO.ExcelWrappers;
+using FENDALIO.Utilities.Helper;
 using LanbeLio.Excel.Trace;
 using Xunit;
 using Application = FENDALIO.ExcelWrappers.Application;
@@ -23,6 +25,7 @@ namespace LanbeLio.Excel.Trace.Tests
         private static readonly MethodInfo s_wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
         private readonly StringWriter _stdout = new StringWriter();
         private readonly TextWriter _oldStdout = Console.Out;
+        private readonly int[] _savedPlace = SavedPlace();
 
         public Spreadsheet()
         {
@@ -47,6 +50,11 @@ namespace LanbeLio.Excel.Trace.Tests
         public TraceForm Dialog
         {
             get { return Ui(() => System.Windows.Forms.Application.OpenForms.OfType<TraceForm>().SingleOrDefault()); }
+        }
+
+        public TraceViewModel ViewModel
+        {
+            get { return Ui(() => (TraceViewModel)typeof(TraceForm).GetField("_viewModel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Dialog)); }
         }
 
         public string[] Entries
@@ -74,6 +82,19 @@ namespace LanbeLio.Excel.Trace.Tests
             get { return Dialog.Controls.OfType<ListView>().Single(); }
         }
 
+        /// <summary>
+        /// The fore and back colours of a run of the formula box.
+        /// </summary>
+        public (Color, Color) ColoursAt(int start, int length)
+        {
+            return Ui(() =>
+            {
+                RichTextBox box = FormulaBox;
+                box.Select(start, length);
+                return (box.SelectionColor, box.SelectionBackColor);
+            });
+        }
+
         public static T Ui<T>(Func<T> action)
         {
             return (T)s_ui.Invoke(action);
@@ -92,6 +113,12 @@ namespace LanbeLio.Excel.Trace.Tests
             string path = Path.Combine(Folder, name);
             File.WriteAllText(path, text.Replace("{dir}", Folder + "/"));
             return path;
+        }
+
+        public Workbook Book(string name, string text)
+        {
+            Write(name, text);
+            return Open(name);
         }
 
         public Workbook Open(string name)
@@ -114,7 +141,11 @@ namespace LanbeLio.Excel.Trace.Tests
 
         public void Pick(int index)
         {
-            Ui(() => List.Items[index].Selected = true);
+            Ui(() =>
+            {
+                List.Items[index].Focused = true;
+                List.Items[index].Selected = true;
+            });
         }
 
         public void Click(string button)
@@ -156,6 +187,20 @@ namespace LanbeLio.Excel.Trace.Tests
             WaitForClosingWork();
             Console.SetOut(_oldStdout);
             Directory.Delete(Folder, true);
+            RegistryOfficeSettings settings = RegistryOfficeSettings.Default;
+            settings.TracePrecedentsFormWidth = _savedPlace[0];
+            settings.TracePrecedentsFormHeight = _savedPlace[1];
+            settings.TracePrecedentsFormLocationX = _savedPlace[2];
+            settings.TracePrecedentsFormLocationY = _savedPlace[3];
+        }
+
+        /// <summary>
+        /// The dialog's size and place in the user's settings, to put back after the test.
+        /// </summary>
+        private static int[] SavedPlace()
+        {
+            RegistryOfficeSettings settings = RegistryOfficeSettings.Default;
+            return new[] { settings.TracePrecedentsFormWidth, settings.TracePrecedentsFormHeight, settings.TracePrecedentsFormLocationX, settings.TracePrecedentsFormLocationY };
         }
 
         private static Control StartUiThread()

@@ -193,7 +193,7 @@ namespace FENDALIO.ExcelWrappers
         /// <summary>
         /// Draws arrows from the top left cell to every formula cell of the open workbooks whose
         /// references contain it: one arrow for each on this sheet, then one arrow with a link
-        /// for each elsewhere.
+        /// for each elsewhere, those on sheets that are not visible last.
         /// </summary>
         public void ShowDependents()
         {
@@ -225,7 +225,7 @@ namespace FENDALIO.ExcelWrappers
             }
             if (elsewhere.Count > 0)
             {
-                arrows.Add(elsewhere);
+                arrows.Add(elsewhere.OrderBy(d => d._sheet.Visible == ExcelSheetVisibility.xlSheetVisible ? 0 : 1).ToList());
             }
             sheet.Arrows[(cell.Top, cell.Left)] = arrows;
         }
