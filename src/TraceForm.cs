@@ -843,9 +843,11 @@ namespace LanbeLio.Excel.Trace
                         {
                             viewModelToCleanup.RevertState();
                         }
-                        viewModelToCleanup.Dispose();
                     }
                     catch { }
+                    // Disposed even when the revert fails (its workbook closed), so that it no
+                    // longer listens to the workbook events.
+                    viewModelToCleanup.Dispose();
                 });
             }
         }
