@@ -116,17 +116,11 @@ namespace FENDALIO.ExcelWrappers
         }
 
         /// <summary>
-        /// Whether the entire rows (or entire columns) of this range are hidden; the spreadsheet
+        /// Hides or shows the entire rows (or entire columns) of this range; the spreadsheet
         /// refuses it for any other range and on a protected sheet.
         /// </summary>
         public bool Hidden
         {
-            get
-            {
-                int first, last;
-                SortedSet<int> hidden = HiddenSet(out first, out last);
-                return Enumerable.Range(first, last - first + 1).All(hidden.Contains);
-            }
             set
             {
                 int first, last;

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using FENDALIO.ExcelWrappers;
 
 namespace FENDALIO.OfficeAutomation
@@ -18,8 +19,8 @@ namespace FENDALIO.OfficeAutomation
         /// </summary>
         public void BuildCache()
         {
-            var open = new HashSet<string>(Application.OpenFiles(), StringComparer.OrdinalIgnoreCase);
-            _isOpen = path => open.Contains(Path.GetFullPath(path));
+            var open = Application.OpenFiles().ToList();
+            _isOpen = path => open.Contains(Path.GetFullPath(path), StringComparer.OrdinalIgnoreCase);
         }
 
         public bool IsFileOpen(string path)
@@ -37,7 +38,7 @@ namespace FENDALIO.OfficeAutomation
     {
         public static bool IsFileOpen(string path)
         {
-            return new HashSet<string>(Application.OpenFiles(), StringComparer.OrdinalIgnoreCase).Contains(Path.GetFullPath(path));
+            return Application.OpenFiles().Contains(Path.GetFullPath(path), StringComparer.OrdinalIgnoreCase);
         }
     }
 
