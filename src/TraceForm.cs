@@ -28,6 +28,7 @@ namespace LanbeLio.Excel.Trace
         private readonly TraceType _traceType;
         private bool _hasLoggedTiming = false;
         private bool _skipFocusRestoration = false;
+        private int _indexBeforeKey = -1;
         private const int DEFAULT_WIDTH = 636;
         private const int DEFAULT_HEIGHT = 300;
         private IntPtr _excelWindowHandle = IntPtr.Zero;
@@ -152,6 +153,7 @@ namespace LanbeLio.Excel.Trace
             _parametersListView.Columns.Add("Parameters", 100);
             _parametersListView.SelectedIndexChanged += new System.EventHandler(this.ParametersListView_SelectedIndexChanged);
             _parametersListView.DoubleClick += new EventHandler(ParametersListView_DoubleClick);
+            _parametersListView.PreviewKeyDown += new PreviewKeyDownEventHandler(ParametersListView_PreviewKeyDown);
             _parametersListView.KeyDown += new KeyEventHandler(ParametersListView_KeyDown);
             _parametersListView.DrawItem += new DrawListViewItemEventHandler(ParametersListView_DrawItem);
             _parametersListView.DrawColumnHeader += new DrawListViewColumnHeaderEventHandler(ParametersListView_DrawColumnHeader);
@@ -689,6 +691,12 @@ namespace LanbeLio.Excel.Trace
         {
         }
 
+        private void ParametersListView_PreviewKeyDown(object sender, PreviewKeyDownEventArgs e)
+        {
+            // Noted before the list view can move its selection: Mono's moves it before KeyDown.
+            _indexBeforeKey = _parametersListView.SelectedItems.Count > 0 ? _parametersListView.SelectedItems[0].Index : -1;
+        }
+
         private void ParametersListView_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Return)
@@ -700,7 +708,7 @@ namespace LanbeLio.Excel.Trace
             {
                 // Down on the last item wraps round to the first one, and Up on the first wraps to
                 // the last; Handled stops the list view from also moving its own selection.
-                if (_parametersListView.SelectedItems[0].Index == _parametersListView.Items.Count - 1)
+                if (_indexBeforeKey == _parametersListView.Items.Count - 1)
                 {
                     e.Handled = true;
                     _parametersListView.Items[0].Selected = true;
@@ -710,7 +718,7 @@ namespace LanbeLio.Excel.Trace
             }
             else if (e.KeyCode == Keys.Up && _parametersListView.SelectedItems.Count > 0)
             {
-                if (_parametersListView.SelectedItems[0].Index == 0)
+                if (_indexBeforeKey == 0)
                 {
                     e.Handled = true;
                     int lastIndex = _parametersListView.Items.Count - 1;
@@ -805,6 +813,7 @@ namespace LanbeLio.Excel.Trace
                 {
                     _parametersListView.SelectedIndexChanged -= new EventHandler(ParametersListView_SelectedIndexChanged);
                     _parametersListView.DoubleClick -= new EventHandler(ParametersListView_DoubleClick);
+                    _parametersListView.PreviewKeyDown -= new PreviewKeyDownEventHandler(ParametersListView_PreviewKeyDown);
                     _parametersListView.KeyDown -= new KeyEventHandler(ParametersListView_KeyDown);
                     _parametersListView.DrawItem -= new DrawListViewItemEventHandler(ParametersListView_DrawItem);
                     _parametersListView.DrawColumnHeader -= new DrawListViewColumnHeaderEventHandler(ParametersListView_DrawColumnHeader);

@@ -66,8 +66,10 @@ namespace LanbeLio.Excel.Trace.Tests
             {
                 s.Book("Book1.txt", "sheet Sheet1\ncell C3 =A1+B1\n");
                 s.Trace("C3", TraceType.Precedents);
-                s.Pick(2);
+                s.Pick(1);
 
+                s.Press(Keys.Down);
+                Assert.Equal(2, s.Picked);
                 s.Press(Keys.Down);
                 Assert.Equal(0, s.Picked);
                 s.Press(Keys.Up);

@@ -154,7 +154,8 @@ namespace LanbeLio.Excel.Trace.Tests
         }
 
         /// <summary>
-        /// A key pressed on the focused control: the form's key handling first, then the control.
+        /// A key pressed on the focused control as the message loop hands it on: pre-processing
+        /// first (PreviewKeyDown, the form's key handling), then the control's window procedure.
         /// </summary>
         public void Press(Keys key)
         {
@@ -162,7 +163,7 @@ namespace LanbeLio.Excel.Trace.Tests
             {
                 Control target = Dialog.ActiveControl ?? List;
                 Message message = Message.Create(target.Handle, 0x0100, (IntPtr)(int)key, IntPtr.Zero);
-                if (!target.PreProcessMessage(ref message))
+                if (target.PreProcessControlMessage(ref message) != PreProcessControlState.MessageProcessed)
                 {
                     s_wndProc.Invoke(target, new object[] { message });
                 }
