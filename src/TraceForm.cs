@@ -89,6 +89,7 @@ namespace LanbeLio.Excel.Trace
                 _viewModel = new TraceViewModel();
                 _viewModel.InitializeWithProvider(application, type, provider);
                 _viewModel.WorkbookBeforeCloseEvent += this.OnWorkbookBeforeClose;
+                _viewModel.PropertyChanged += this.ViewModel_PropertyChanged;
                 InitializeComponents();
                 BindData();
                 this.SetOwnerWindow(application);
@@ -449,6 +450,16 @@ namespace LanbeLio.Excel.Trace
                 _formulaTextBox.ResumeLayout();
             }
         }
+        private void ViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // A workbook that opens re-runs the trace, which replaces the list. A pick that opens
+            // one does so inside the list's selection change, so the list is bound again after it.
+            if (e.PropertyName == nameof(TraceViewModel.FormulaParameters))
+            {
+                this.BeginInvoke(new System.Action(BindData));
+            }
+        }
+
         private void ColorizeFormula()
         {
             // For dependents, the dependent list is used for colouring when the view model
@@ -528,7 +539,9 @@ namespace LanbeLio.Excel.Trace
                         }
                         if (existingItem != null)
                         {
-                            _parametersListView.Items.Remove(existingItem);
+                            // Removed once the selection change that led here has finished: after
+                            // it, Mono's list view still focuses the picked index.
+                            this.BeginInvoke(new System.Action(() => _parametersListView.Items.Remove(existingItem)));
                         }
                     }
                 }
@@ -798,6 +811,7 @@ namespace LanbeLio.Excel.Trace
             if (_viewModel != null)
             {
                 _viewModel.WorkbookBeforeCloseEvent -= this.OnWorkbookBeforeClose;
+                _viewModel.PropertyChanged -= this.ViewModel_PropertyChanged;
                 if (_viewModel.FormulaParameters != null)
                 {
                     _viewModel.FormulaParameters.CollectionChanged -= FormulaParameters_CollectionChanged;

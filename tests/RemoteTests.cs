@@ -31,7 +31,8 @@ namespace LanbeLio.Excel.Trace.Tests
                 s.Book("Book1.txt", "sheet Sheet1\ncell C3 =A1*'{dir}[Missing.txt]Rates'!B2\n");
                 s.Trace("C3", TraceType.Precedents);
 
-                s.Pick(2);
+                s.Press(Keys.Down);
+                s.Press(Keys.Down);
 
                 Assert.Contains("Toast (Danger): '" + s.Folder + "/Missing.txt' could not be found. Check the spelling of the file name, and verify the location is correct.", s.Toasts);
                 Assert.Equal(new[] { "Origin ($C$3)", "A1" }, s.Entries);
@@ -74,22 +75,42 @@ namespace LanbeLio.Excel.Trace.Tests
         }
 
         [Fact]
-        public void AWorkbookOpenedMeanwhileRunsTheTraceAgainKeepingThePromptResults()
+        public void AWorkbookOpenedMeanwhileRunsTheTraceAgainKeepingThePromptResultsAndTheDialogShowsIt()
         {
             using (var s = new Spreadsheet())
             {
-                s.Book("Book1.txt", "sheet Sheet1\ncell C3 =A1+B1\n");
-                s.Trace("C3", TraceType.Precedents);
+                s.Book("Book1.txt", "sheet Sheet1\ncell C3 5\ncell C5 =C3+1\ncell C7 =C3*3\n");
+                s.Trace("C3", TraceType.Dependents);
                 TracedParameter[] before = s.ViewModel.FormulaParameters.ToArray();
                 before[1].PromptResult = DialogResult.Yes;
                 before[2].PromptResult = DialogResult.No;
 
-                s.Book("Other.txt", "sheet Sheet1\n");
+                s.Book("Other.txt", "sheet Main\ncell B3 =[Book1.txt]Sheet1!C3*2\n");
 
                 TracedParameter[] after = s.ViewModel.FormulaParameters.ToArray();
                 Assert.NotSame(before[1], after[1]);
-                Assert.Equal(new DialogResult?[] { null, DialogResult.Yes, DialogResult.No }, after.Select(p => p.PromptResult));
+                Assert.Equal(new DialogResult?[] { null, DialogResult.Yes, DialogResult.No, null }, after.Select(p => p.PromptResult));
+                Assert.Equal(new[] { "Origin ($C$3)", "$C$5", "$C$7", "[Other.txt]Main!$B$3" }, s.Entries);
                 Assert.Equal("[Book1.txt]Sheet1!$C$3", s.Selection);
+            }
+        }
+
+        [Fact]
+        public void AMissingFileLeavesTheListAfterAPickOpenedAnotherFile()
+        {
+            using (var s = new Spreadsheet())
+            {
+                s.Write("Rates.txt", "sheet Rates\ncell B2 0.05\n");
+                s.Book("Book1.txt", "sheet Sheet1\ncell C3 =A1*'{dir}[Rates.txt]Rates'!B2+'{dir}[Gone.txt]Rates'!B2\n");
+                s.Trace("C3", TraceType.Precedents);
+
+                s.Pick(2);
+                Assert.Equal(2, s.Picked);
+                Assert.Equal("[Rates.txt]Rates!$B$2", s.Selection);
+                s.Pick(3);
+
+                Assert.Contains("Toast (Danger): '" + s.Folder + "/Gone.txt' could not be found.", s.Toasts);
+                Assert.Equal(new[] { "Origin ($C$3)", "A1", "Rates!B2" }, s.Entries);
             }
         }
 
