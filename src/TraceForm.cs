@@ -827,7 +827,6 @@ namespace LanbeLio.Excel.Trace
                 {
                     _parametersListView.SelectedIndexChanged -= new EventHandler(ParametersListView_SelectedIndexChanged);
                     _parametersListView.DoubleClick -= new EventHandler(ParametersListView_DoubleClick);
-                    _parametersListView.PreviewKeyDown -= new PreviewKeyDownEventHandler(ParametersListView_PreviewKeyDown);
                     _parametersListView.KeyDown -= new KeyEventHandler(ParametersListView_KeyDown);
                     _parametersListView.DrawItem -= new DrawListViewItemEventHandler(ParametersListView_DrawItem);
                     _parametersListView.DrawColumnHeader -= new DrawListViewColumnHeaderEventHandler(ParametersListView_DrawColumnHeader);
