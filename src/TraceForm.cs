@@ -908,6 +908,10 @@ namespace LanbeLio.Excel.Trace
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             base.OnFormClosed(e);
+            if (_skipFocusRestoration)
+            {
+                return;
+            }
             var excelApp = _excelApplication;
             var excelHandle = _excelWindowHandle;
 

@@ -375,9 +375,9 @@ namespace LanbeLio.Excel.Trace
                     {
                         string remoteWorkbookPath = null;
 
-                        // A rooted path or an http URL is used as written, with doubled quotes
-                        // unescaped back to single ones.
-                        if (Path.IsPathRooted(remoteRangeRef.Workbook) || remoteRangeRef.Workbook.StartsWith("http://"))
+                        // A rooted path or an http or https URL is used as written, with doubled
+                        // quotes unescaped back to single ones.
+                        if (Path.IsPathRooted(remoteRangeRef.Workbook) || remoteRangeRef.Workbook.StartsWith("http://") || remoteRangeRef.Workbook.StartsWith("https://"))
                         {
                             remoteWorkbookPath = remoteRangeRef.Workbook.Replace("''", "'");
                         }

@@ -428,7 +428,7 @@ using MITEZA.Automators;
                 }
             }
 
-            DataProvider.Helper.Dispose();
+            DataProvider?.Helper.Dispose();
         }
         
         private bool CanGoTo()

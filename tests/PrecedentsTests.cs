@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 
@@ -11,6 +12,7 @@ namespace LanbeLio.Excel.Trace.Tests
             using (var s = new Spreadsheet())
             {
                 s.Write("Book1.txt", "sheet Sheet1\ncell A1 5\ncell C3 =A1+Sheet2!B2*SUM(A1:A3)\nsheet Sheet2\ncell B2 3\n");
+                Assert.IsType<COMException>(Record.Exception(() => Spreadsheet.Ui(() => TraceForm.ShowWindow(s.App, TraceType.Precedents))).GetBaseException());
                 s.Open("Book1.txt");
 
                 Assert.True(s.Trace("Sheet1!C3", TraceType.Precedents));

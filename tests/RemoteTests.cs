@@ -13,9 +13,9 @@ namespace LanbeLio.Excel.Trace.Tests
             using (var s = new Spreadsheet())
             {
                 s.Write("Rates.txt", "sheet Rates\ncell B2 0.05\n");
-                s.Book("Book1.txt", "sheet Sheet1\ncell C3 =A1*'{dir}[Rates.txt]Rates'!B2\nsheet Rates\n");
+                s.Book("Book1.txt", "sheet Sheet1\ncell C3 =A1*'{dir}[Rates.txt]Rates'!B2+'https://example.com/files/[Rates.txt]Rates'!B2\nsheet Rates\n");
                 s.Trace("C3", TraceType.Precedents);
-                Assert.Equal(new[] { "Origin ($C$3)", "A1", "'" + s.Folder + "/[Rates.txt]Rates'!B2" }, s.Entries);
+                Assert.Equal(new[] { "Origin ($C$3)", "A1", "'" + s.Folder + "/[Rates.txt]Rates'!B2", "'https://example.com/files/[Rates.txt]Rates'!B2" }, s.Entries);
 
                 s.Pick(2);
 
