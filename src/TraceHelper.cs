@@ -457,10 +457,10 @@ namespace LanbeLio.Excel.Trace
         /// </summary>
         private IEnumerable<TracedParameter> TraceDependents()
         {
-            const int MaxSearchRow = 1;
-            const int MaxSearchCol = 1;
-            int row = MaxSearchRow;
-            int col = MaxSearchCol;
+            const int FirstSearchRow = 1;
+            const int FirstSearchCol = 1;
+            int row = FirstSearchRow;
+            int col = FirstSearchCol;
             bool rowJustIncremented = false;
             var depRefs = new List<TracedParameter>();
             var stuffToReHide = new System.Collections.Generic.List<IRehideInfo>();
@@ -537,7 +537,7 @@ namespace LanbeLio.Excel.Trace
                         {
                             break;
                         }
-                        col = MaxSearchCol;
+                        col = FirstSearchCol;
                         rowJustIncremented = true;
                         ++row;
                     }
