@@ -201,8 +201,8 @@ namespace LanbeLio.Excel.Trace
                     {
                         foreach (Cell col in area.Columns)
                         {
-                            _stuffToReHide.Add(new RangeRehideInfo(((Range)col).EntireColumn, token));
-                            ((Range)col).EntireColumn.Hidden = false;
+                            _stuffToReHide.Add(new RangeRehideInfo(col.EntireColumn, token));
+                            col.EntireColumn.Hidden = false;
                         }
                     });
                 }
@@ -244,7 +244,7 @@ namespace LanbeLio.Excel.Trace
             {
                 // Reading MergeCells only checks that the target range can be reached; the value
                 // itself is not used.
-                var mergeAreas = p.TargetRange.MergeCells;
+                _ = p.TargetRange.MergeCells;
             }
             catch (Exception x)
             {
@@ -463,7 +463,7 @@ namespace LanbeLio.Excel.Trace
             int col = FirstSearchCol;
             bool rowJustIncremented = false;
             var depRefs = new List<TracedParameter>();
-            var stuffToReHide = new System.Collections.Generic.List<IRehideInfo>();
+            var stuffToReHide = new List<IRehideInfo>();
             
             Workbook wb;
             if (_source.Application.TryGetActiveWorkbook(out wb))
@@ -504,7 +504,7 @@ namespace LanbeLio.Excel.Trace
                             bool backAtSource;
                             using (Cell activeCell = _source.Application.GetActiveCell())
                             {
-                                Range navResult = ((Range)activeCell).NavigateArrow(false, row, col);
+                                Range navResult = activeCell.NavigateArrow(false, row, col);
                                 backAtSource = _source.Address.ToString(true) == navResult.Address.ToString(true);
                             }
 
