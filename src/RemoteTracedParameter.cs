@@ -195,7 +195,7 @@ namespace LanbeLio.Excel.Trace
 		/// <summary>
 		/// Generic Excel application error; treated as an unresolvable address and not logged.
 		/// </summary>
-		private const int ExcelApplicationError = unchecked((int)0x800A03EC);
+		internal const int ExcelApplicationError = unchecked((int)0x800A03EC);
 
 		/// <summary>
 		/// Nothing needed here since we don't track the remote wb

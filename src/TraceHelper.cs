@@ -250,7 +250,7 @@ namespace LanbeLio.Excel.Trace
             {
                 // For this COM error the application's own message is shown to the user instead of
                 // the generic one.
-                if (x is System.Runtime.InteropServices.COMException com && com.ErrorCode == unchecked((int)0x800A03EC))
+                if (x is System.Runtime.InteropServices.COMException com && com.ErrorCode == RemoteTracedParameter.ExcelApplicationError)
                 {
                     ToastNotificationManager.Instance.Show(x.Message, ToastNotificationType.Warning);
                 }
