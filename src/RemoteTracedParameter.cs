@@ -87,7 +87,7 @@ namespace LanbeLio.Excel.Trace
 		/// <summary>
 		/// Whether or not this trace references a file outside of the current workbook.
 		/// (Most traces reference the current workbook, but some, like indicators, allow you
-		/// to pull data from other places. This proerty specifies whether or not this is one of those.)
+		/// to pull data from other places. This property specifies whether or not this is one of those.)
 		/// </summary>
 		/// <returns>
 		/// True if this trace references a cell outside of the current workbook.
